@@ -1,0 +1,24 @@
+using iPOSSlaveSimulator.Log;
+
+namespace iPOSSlaveSimulator.Sources
+{
+    /// <summary>
+    /// Deactivation needs the fourth and fifth stages after the send; they are skipped when the
+    /// send fails.
+    /// </summary>
+    class MPOSDeactivate:TransactionFlow
+    {
+        public MPOSDeactivate(MPOSRequest oRequest):base(oRequest)
+        {
+        }
+        public override bool MakeTransaction()
+        {
+            bool bResult = true;
+
+            if (!base.MakeTransaction()) bResult = false;
+            if (!bResult || !FourthAndFifthStage()) bResult = false;
+
+            return bResult;
+        }
+    }
+}
