@@ -7,13 +7,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using Log;
-using SourceFiscal;
-using SourcePersonalisation;
-using SourceReceipt;
-using SourceSale;
-using UATProtocol;
-using Config;
+using iPOSSlaveSimulator.Log;
 
 namespace iPOSSlaveSimulator.Sources
 {
@@ -136,7 +130,7 @@ namespace iPOSSlaveSimulator.Sources
               {
                 sslStream.AuthenticateAsClient(strHostAddress,
                     sslfinger.GetX509CertificateCollection(strCertificateName),
-                    SslProtocols.Default, false);
+                    SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
               }
               catch (AuthenticationException e)
               {
@@ -183,7 +177,7 @@ namespace iPOSSlaveSimulator.Sources
                 LogString.DebugInst.Add("Host Bad Packet Header");
               }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is System.IO.FileNotFoundException))
             {
               LogString.DebugInst.Add(String.Format("Exception : {0}", e.ToString()));
               if (resp != null)

@@ -2,8 +2,6 @@ using System.Text;
 using System.IO;
 using System.Collections.Generic;
 using iPOSSlaveSimulator.Sources.Structures;
-using UATFramework.UPOS;
-using ITMDCDLL;
 
 namespace iPOSSlaveSimulator.Sources
 {
@@ -21,6 +19,12 @@ namespace iPOSSlaveSimulator.Sources
 
         public MPOSRequest()
         {
+        }
+
+        // windows-1250 (PRINT_DATA for HR) is served only through the code-page provider.
+        static MPOSRequest()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
         /// <summary>

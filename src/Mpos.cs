@@ -1,12 +1,8 @@
 using System;
 using System.IO.Ports;
-using System.Management;
-using System.Management.Instrumentation;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Sockets;
 using System.Threading;
-using Newtonsoft.Json;
-using UATProtocol;
 using iPOSSlaveSimulator.Sources;
 using iPOSSlaveSimulator.Sources.Stages;
 using iPOSSlaveSimulator.Sources.TransactionClasses;
@@ -162,6 +158,7 @@ namespace iPOSSlaveSimulator.Sources
                     }
 
                     MPOSResponse oResponse = null;
+                    m_oInterfaceData.oLang = m_oLang;
                     switch (m_oInterfaceData.strMethod)
                     {
                         case "GET_STATUS":

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 
-using UATProtocol;
+using static iPOSSlaveSimulator.Sources.UATProtocol;
 using iPOSSlaveSimulator.Sources;
 using iPOSSlaveSimulator.Sources.TransactionClasses;
 using System.IO;
@@ -465,7 +465,7 @@ namespace iPOSSlaveSimulator.Sources.Stages
             // Accepted statuses depend on the method: OK-with-info only for reversal, complete,
             // cancel and status; update-required for every method except purchase, refund and
             // reversal.
-            if ((str == "GET_STATUS" && oStatus == UATProtocol.MPOSStatus.MPOSStatusDeactivationNotFinished) ||
+            if ((str == "GET_STATUS" && (UATProtocol.MPOSStatus)oStatus == UATProtocol.MPOSStatus.MPOSStatusDeactivationNotFinished) ||
                 oStatus == MPOSStatus.MPOSStatusOK ||
                 oStatus == MPOSStatus.MPOSStatusUpdateOptional ||//New in MPOS 2.0.2
                 (str == "UPDATE" && (oStatus == MPOSStatus.MPOSStatusUpdateDoNotWaitHost || oStatus == MPOSStatus.MPOSStatusUpdateWaitHost)) ||
@@ -523,7 +523,7 @@ namespace iPOSSlaveSimulator.Sources.Stages
             TransactionStatus retStat = TransactionStatus.TransactionStatusAbort;
 
             {
-                retStat = TranslateStatus(oStatus);
+                retStat = TranslateStatus((UATProtocol.MPOSStatus)oStatus);
                 if (retStat != TransactionStatus.TransactionStatusContinue)
                 {
                     Exception exc = (new Exception(strErrMessage + ", status = " + oStatus));
