@@ -130,7 +130,7 @@ namespace iPOSSlaveSimulator.Sources
               {
                 sslStream.AuthenticateAsClient(strHostAddress,
                     sslfinger.GetX509CertificateCollection(strCertificateName),
-                    SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
+                    SslProtocols.Tls12 | SslProtocols.Tls13, false);
               }
               catch (AuthenticationException e)
               {
@@ -269,7 +269,7 @@ namespace iPOSSlaveSimulator.Sources
       int n = 0;
       do
       {
-        if (Environment.TickCount > end + 40000)
+        if (Environment.TickCount - end > 40000)
         {
           LogString.DebugInst.Add("Receive from host timout reached");
           break;
@@ -296,7 +296,7 @@ namespace iPOSSlaveSimulator.Sources
 
       while (true)
       {
-        if (Environment.TickCount > end + 20000)
+        if (Environment.TickCount - end > 20000)
         {
           LogString.DebugInst.Add("Send to host timout reached");
           break;

@@ -177,7 +177,7 @@ namespace iPOSSlaveSimulator.Sources
 			MPOSResponse oResponse = null;
 
 			// Polls until the deadline; with nothing to read it spins without sleeping.
-			while (Environment.TickCount < nStartTime + nTimeout)
+			while (Environment.TickCount - nStartTime < nTimeout)
 			{
 				try
 				{

@@ -145,7 +145,7 @@ namespace iPOSSlaveSimulator.Sources
             if (sslPolicyErrors == SslPolicyErrors.None)
                 return true;
 
-            if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 // Without chain details the chain error cannot be examined, so the certificate is
                 // rejected.

@@ -143,7 +143,7 @@ namespace iPOSSlaveSimulator.Sources
                     {
                         valueBuffer.Add(response[i]);
                     }
-                    else if (isSpecialPackage && response[i+1] != postLineBreakChars[1])
+                    else if (isSpecialPackage && (i + 1 == response.Length || response[i+1] != postLineBreakChars[1]))
                     {
                         valueBuffer.Add(response[i]);
                     }

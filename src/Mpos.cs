@@ -45,8 +45,6 @@ namespace iPOSSlaveSimulator.Sources
             m_oInterfaceData.strRefCode = strRefCode;
             m_oInterfaceData.nReceiptConfiguration = nReceiptConfiguration;
 
-            // The request fields live in one shared instance, so a second call made before this
-            // thread reads them overwrites the data of the first.
             StartCommunicationThread();
         }
 
@@ -127,15 +125,17 @@ namespace iPOSSlaveSimulator.Sources
         private void StartCommunicationThread()
         {
             Thread work = new Thread(ThreadRun);
-            work.Start();
+            // The thread gets its own copy of the request fields, so a following call can't change them.
+            work.Start(m_oInterfaceData);
         }
         /// <summary>
         /// Runs one request end to end on its own thread: checks readiness, opens the serial link,
         /// builds the flow object for the method, runs it and raises exactly one status event on
         /// each path that reaches the terminal.
         /// </summary>
-        private void ThreadRun()
+        private void ThreadRun(object oInterfaceData)
         {
+            InterfaceDataStruct m_oInterfaceData = (InterfaceDataStruct)oInterfaceData;
             // CheckStateReady comes from the base class; when it returns false the thread ends
             // without raising any event.
             if (!CheckStateReady(m_oInterfaceData.strMethod, m_strSerialPort))
@@ -253,14 +253,16 @@ namespace iPOSSlaveSimulator.Sources
                             {
                                 status = MPOSStatus.MPOSStatusSyntaxError;
                             }
-                            // A failed flow is reported only if it has errors or a status other
-                            // than OK or OK-with-info; a failure that still reports OK raises no
-                            // event.
-                            if (oResponse.hasErrors() || status != MPOSStatus.MPOSStatusOK && status != MPOSStatus.MPOSStatusOKWithInfo)
+                            // A failed flow with errors, a status other than OK or OK-with-info, or
+                            // no response is reported as such; a failure that still reads OK is
+                            // reported as an invalid response.
+                            if (oResponse == null || oResponse.hasErrors() || status != MPOSStatus.MPOSStatusOK && status != MPOSStatus.MPOSStatusOKWithInfo)
                             {
                                 // Status and Response are already filled in the object.
                                 NottifyParentAboutStatus(oResponse);
                             }
+                            else
+                                NottifyParentAboutStatusWithNoResponse(MPOSStatus.MPOSStatusInvalidResponse);
                             return;
                         }
                         oResponse = m_oTranFlow.Response;
@@ -277,7 +279,7 @@ namespace iPOSSlaveSimulator.Sources
                                 break;
                         }
                     }
-                    else if (m_oInterfaceData.strMethod == "GET_STATUS")
+                    else if (m_oInterfaceData.strMethod == "GET_STATUS" && m_oTranFlow.Response?["PRIMARY_FINGERPRINT"] != null)
                     {
                         oResponse = m_oTranFlow.Response;
                         MPOSGetCertificate oCert = new MPOSGetCertificate();
@@ -295,8 +297,8 @@ namespace iPOSSlaveSimulator.Sources
         }
 
         /// <summary>
-        /// Only the MISSING_CERTIFICATE and NOT_SAME_SID messages produce an event; any other
-        /// exception ends the thread silently.
+        /// MISSING_CERTIFICATE and NOT_SAME_SID are reported with the flow's response; any other
+        /// exception is reported as an unknown status with no response.
         /// </summary>
         private void handleExceptions(Exception e)
         {
@@ -316,6 +318,8 @@ namespace iPOSSlaveSimulator.Sources
                 MPOSResponse resp = m_oTranFlow.Response;
                 NottifyParentAboutStatus(resp);
             }
+            else
+                NottifyParentAboutStatusWithNoResponse(MPOSStatus.MPOSStatusUnknown);
         }
 
         private void MPOSStatusEvent(object sender, MPOSStatusEventArgs e)
@@ -326,15 +330,16 @@ namespace iPOSSlaveSimulator.Sources
         private void StartSettlementThread()
         {
             Thread work = new Thread(ThreadSettlementRun);
-            work.Start();
+            work.Start(m_oInterfaceData);
         }
 
         /// <summary>
         /// Cancel and complete reuse the flow object left by the last transaction, so they only
         /// apply after a transaction has run in this instance.
         /// </summary>
-        private void ThreadSettlementRun()
+        private void ThreadSettlementRun(object oInterfaceData)
         {
+            InterfaceDataStruct m_oInterfaceData = (InterfaceDataStruct)oInterfaceData;
             if (!CheckStateReady(m_oInterfaceData.strMethod, m_strSerialPort))
                 return;
 

@@ -86,12 +86,13 @@ namespace iPOSSlaveSimulator.Sources
             if (bResult)
                 bResult = FifthStage();
 
-            // The status is read even when a stage failed, so a missing or failed response can
-            // throw here rather than returning false.
+            // The status is read only when the stages succeeded; a failed stage may leave no
+            // response or one without STATUS.
             MPOSResponse oResponse = this.Response;
             MPOSGetCertificate oMPOSCert = new MPOSGetCertificate();
             UATProtocol.MPOSStatus oStatus = UATProtocol.MPOSStatus.MPOSStatusUnknown;
-            oStatus = (UATProtocol.MPOSStatus)ByteArray.ToInt32(oResponse["STATUS"]);
+            if (bResult)
+                oStatus = (UATProtocol.MPOSStatus)ByteArray.ToInt32(oResponse["STATUS"]);
 
             // The certificate is saved only when the status is OK and the returned fingerprint
             // matches the one stored on disk; otherwise nothing is written but bResult still

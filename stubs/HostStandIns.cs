@@ -1,4 +1,4 @@
-// Stand-ins for the bank's payment host and update host, servers that can't be had here: two TLS
+// Stand-ins for the bank's payment host and update host, servers that can't be had here: two TLS 1.3
 // servers on a local address with self-signed certificates made at start. The payment host answers
 // each relayed frame with an approval computed from it; the update host serves an update image
 // block by block on one connection.
@@ -77,7 +77,7 @@ namespace Stubs
                             {
                                 try
                                 {
-                                    oStream.AuthenticateAsServer(oCertificate, false, SslProtocols.None, false);
+                                    oStream.AuthenticateAsServer(oCertificate, false, SslProtocols.Tls13, false);
                                     oServe(oStream);
                                 }
                                 catch (Exception e) when (e is IOException || e is AuthenticationException)

@@ -20,13 +20,14 @@ namespace Tests
     {
         readonly BlockingCollection<MPOSStatusEventArgs> m_oEvents = new BlockingCollection<MPOSStatusEventArgs>();
 
-        public Session(string strPort)
+        public Session(string strPort, MPOS oMpos = null)
         {
+            Mpos = oMpos ?? new MPOS();
             Mpos.SerialPort = strPort;
             Mpos.MPOSStatusEvent += (sender, e) => m_oEvents.Add(e);
         }
 
-        public MPOS Mpos { get; } = new MPOS();
+        public MPOS Mpos { get; }
 
         public MPOSStatusEventArgs Next(int nSeconds = 60)
         {
@@ -93,9 +94,9 @@ namespace Tests
     {
         readonly PseudoTerminal m_oPort = new PseudoTerminal("Scripted");
 
-        public ScriptedTerminal()
+        public ScriptedTerminal(MPOS oMpos = null)
         {
-            Session = new Session(m_oPort.LinkPath);
+            Session = new Session(m_oPort.LinkPath, oMpos);
         }
 
         public Session Session { get; }
@@ -114,6 +115,16 @@ namespace Tests
         {
             Thread.Sleep(500);
             IppFrame.WriteReply(m_oPort.Master, oRequest, nStage, nStatus, nTimeout, aFields);
+        }
+
+        /// <summary>
+        /// A port opened on this terminal for a flow driven by the test itself.
+        /// </summary>
+        public MPOSCommunication Connect()
+        {
+            MPOSCommunication oCommunication = new MPOSCommunication();
+            Assert.True(Session.Mpos.MakeConn(oCommunication, m_oPort.LinkPath));
+            return oCommunication;
         }
 
         public void Dispose()

@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using iPOSSlaveSimulator.Sources;
 using iPOSSlaveSimulator.Sources.Structures;
@@ -30,9 +32,11 @@ namespace Tests
         }
 
         [Fact]
-        public void ParseOfEmptyOrOutOfRangeInputIsEmpty()
+        public void ParseOfEmptyOutOfRangeOrCutInputDoesNotThrow()
         {
             byte[] aPacket = Bytes("STATUS=0\r\n");
+            byte[] aCut = Bytes("STATUS=0\r\nPRIMARY_FINGERPRINT=ab\r");
+            Assert.Equal("0", ByteArray.ToASCII(MPOSResponse.Parse(aCut, 0, aCut.Length)["STATUS"]));
             Assert.Empty(MPOSResponse.Parse(null, 0, 5).getContents());
             Assert.Empty(MPOSResponse.Parse(new byte[0], 0, 0).getContents());
             Assert.Empty(MPOSResponse.Parse(aPacket, 0, aPacket.Length + 1).getContents());
@@ -78,6 +82,22 @@ namespace Tests
         public void TranslateStatusGroupsTheTerminalStatuses(UATProtocol.MPOSStatus oStatus, TransactionStatus oExpected)
         {
             Assert.Equal(oExpected, NottifyStuff.TranslateStatus(oStatus));
+        }
+
+        [Fact]
+        public void HostCertificateMustBeDownloadedAndNamedForTheHost()
+        {
+            using Stubs.HostStandIns oHosts = new Stubs.HostStandIns("127.0.0.1", 0, 0);
+            File.WriteAllBytes("primary.crt", oHosts.PaymentCertificate.RawData);
+            using X509Chain oChain = new X509Chain();
+            oChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            oChain.Build(oHosts.PaymentCertificate);
+            MPOSGetCertificate oCertificate = new MPOSGetCertificate();
+
+            Assert.True(oCertificate.ValidateServerCertificate(null, oHosts.PaymentCertificate, oChain, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(oCertificate.ValidateServerCertificate(null, oHosts.PaymentCertificate, oChain,
+                SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
+            File.Delete("primary.crt");
         }
 
         [Fact]

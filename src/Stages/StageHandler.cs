@@ -332,9 +332,8 @@ namespace iPOSSlaveSimulator.Sources.Stages
             }
             catch (Exception)
             {
-                // The result is still true here unless a bad status was seen; the error is
-                // recorded only on the response.
                 m_oResponse.setError("COMMUNICATION_ERROR");
+                responseStatus = false;
             }
             // Close errors are swallowed, including the null-reference when the socket was never
             // opened.
@@ -412,9 +411,9 @@ namespace iPOSSlaveSimulator.Sources.Stages
             try
             {
                 Log.LogString.DebugInst.Add("Using SSL...");
-                // Allows TLS 1.0 to 1.2; the last argument turns off revocation checking. Server
+                // Allows TLS 1.2 and 1.3; the last argument turns off revocation checking. Server
                 // validation goes through the callback given to the SslStream.
-                sslStream.AuthenticateAsClient(m_strHostAddress, oCert.GetX509CertificateCollection(strCertificateName), SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
+                sslStream.AuthenticateAsClient(m_strHostAddress, oCert.GetX509CertificateCollection(strCertificateName), SslProtocols.Tls12 | SslProtocols.Tls13, false);
             }
             catch (AuthenticationException e)
             {
