@@ -31,20 +31,20 @@ namespace iPOSSlaveSimulator.Sources.Stages
         private MPOSStatus m_oStatus = MPOSStatus.MPOSStatusUnknown;
         private string m_strHostAddress = string.Empty;
         private int m_nHostPortNumber = -1;
-        byte[] m_strFingerprint = null;
+        byte[] m_byteFingerprint = null;
         private MPOSRequest m_oRequest = null;
 
         //Protected methods
-        protected static bool checkSid(MPOSResponse mPOSResponse, MPOSRequest m_oTransRequest)
+        protected static bool checkSid(MPOSResponse oResponse, MPOSRequest oRequest)
         {
-            if (m_oTransRequest == null || mPOSResponse == null)
+            if (oRequest == null || oResponse == null)
             {
                 return false;
             }
-            if (m_oTransRequest.getSID() != mPOSResponse.getSID())
+            if (oRequest.getSID() != oResponse.getSID())
             {
                 Log.LogString.DebugInst.Add(String.Format("SID does not match, request: {0}, response: {1}",
-                m_oTransRequest.getSID(), mPOSResponse.getSID()));
+                oRequest.getSID(), oResponse.getSID()));
                 return false;
             }
             return true;
@@ -82,7 +82,7 @@ namespace iPOSSlaveSimulator.Sources.Stages
                     m_nHostPortNumber = ByteArray.ToInt32(m_oResponse["PORT"]);
 
                 // Null when the reply has no FINGERPRINT; later TLS setup then refuses to connect.
-                m_strFingerprint = m_oResponse["FINGERPRINT"];
+                m_byteFingerprint = m_oResponse["FINGERPRINT"];
 
             }
             catch
@@ -206,7 +206,7 @@ namespace iPOSSlaveSimulator.Sources.Stages
                                 // Any host failure except a missing certificate file leaves
                                 // baHostRes null and is only logged below, so the terminal gets
                                 // nothing and the next read waits for its reply or a timeout.
-                                baHostRes = IPAYHostCommunication.Request(m_strHostAddress, m_nHostPortNumber, oDataRaw, m_strFingerprint);
+                                baHostRes = IPAYHostCommunication.Request(m_strHostAddress, m_nHostPortNumber, oDataRaw, m_byteFingerprint);
                             }
                             catch (FileNotFoundException fe)
                             {
@@ -255,14 +255,14 @@ namespace iPOSSlaveSimulator.Sources.Stages
         {
             bool bRes = true;
             bool responseStatus = true;
-            bool statusUDNW = false;
+            bool bPrimary = false;
             string strCertificateName = String.Empty;
             MPOSGetCertificate oCert = new MPOSGetCertificate();
             TcpClient sender;
             SslStream sslStream;
             // The result is ignored; when setup fails sslStream stays null, and the first relay
             // then fails and is caught as a communication error.
-            EstablishSocket(statusUDNW, ref strCertificateName, oCert, out sender, out sslStream);
+            EstablishSocket(bPrimary, ref strCertificateName, oCert, out sender, out sslStream);
             try
             {
                 while (true)
@@ -298,8 +298,7 @@ namespace iPOSSlaveSimulator.Sources.Stages
                         oMethod = m_oResponse["METHOD"];
                         if (oDataRaw != null && oDataRaw.Length > 0)
                         {
-                            //Certificate
-                            byte[] n = null;
+                            byte[] baHostRes = null;
                             bool ignoreResp = false;
                             // With do-not-wait-host, the data goes to the host but no answer is
                             // read or passed back to the terminal.
@@ -307,14 +306,14 @@ namespace iPOSSlaveSimulator.Sources.Stages
                             {
                                 ignoreResp = true;
                             }
-                            n = IPAYHostCommunication.RequestUpdate(oDataRaw, sslStream, ignoreResp);
+                            baHostRes = IPAYHostCommunication.RequestUpdate(oDataRaw, sslStream, ignoreResp);
                             if (ignoreResp)
                                 continue;
-                            if (n != null)
+                            if (baHostRes != null)
                             {
-                                MPOSRequest get = MPOSRequest.HostData(oStageRaw, oSid, n, oMethod);
-                                Log.LogString.DebugInst.Add(get.ToString());
-                                if (!m_oMPOSCommunication.SendMPOS(get.ToBytes()))
+                                MPOSRequest oRequest = MPOSRequest.HostData(oStageRaw, oSid, baHostRes, oMethod);
+                                Log.LogString.DebugInst.Add(oRequest.ToString());
+                                if (!m_oMPOSCommunication.SendMPOS(oRequest.ToBytes()))
                                     InCaseOfError("Can not send data.");
                             }
                             else
@@ -375,7 +374,6 @@ namespace iPOSSlaveSimulator.Sources.Stages
             IPAddress oIPAddress = IPAddress.Parse(m_strHostAddress);
 
             IPEndPoint oEndPoint = new IPEndPoint(oIPAddress, m_nHostPortNumber);
-            sender = null;
             try
             {
                 sender = new TcpClient(m_strHostAddress, m_nHostPortNumber);
@@ -394,10 +392,10 @@ namespace iPOSSlaveSimulator.Sources.Stages
                 new RemoteCertificateValidationCallback(oCert.ValidateServerCertificate),
                 null);
 
-            if (m_strFingerprint != null)
+            if (m_byteFingerprint != null)
             {
-                byte[] certificate = oCert.ReadFingerprints(bPrimary);
-                if (oCert.equals(certificate, m_strFingerprint) == true)
+                byte[] byteFingerprint = oCert.ReadFingerprints(bPrimary);
+                if (oCert.equals(byteFingerprint, m_byteFingerprint) == true)
                 {
                     strCertificateName = oCert.GetCertificateName(bPrimary);
                 }
@@ -519,16 +517,11 @@ namespace iPOSSlaveSimulator.Sources.Stages
             // Message can be shown
             Log.LogString.DebugInst.Add(strErrMessage);
 
-            TransactionStatus retStat = TransactionStatus.TransactionStatusAbort;
-
+            TransactionStatus retStat = TranslateStatus((UATProtocol.MPOSStatus)oStatus);
+            if (retStat != TransactionStatus.TransactionStatusContinue)
             {
-                retStat = TranslateStatus((UATProtocol.MPOSStatus)oStatus);
-                if (retStat != TransactionStatus.TransactionStatusContinue)
-                {
-                    Exception exc = (new Exception(strErrMessage + ", status = " + oStatus));
-                    // Throwing an exception will cause the transaction to "unwind"
-                    throw exc;
-                }
+                // Throwing an exception will cause the transaction to "unwind"
+                throw new Exception(strErrMessage + ", status = " + oStatus);
             }
 
             return;
