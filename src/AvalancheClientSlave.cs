@@ -104,21 +104,18 @@ namespace iPOSSlaveSimulator.Sources
               if (CertificateFingerprint != null)
               {
                 LogString.DebugInst.Add("Using SSL...");
-                var serverFingerprints = true;
-                byte[] host_fingerprint = null;
-
-                host_fingerprint = sslfinger.ReadFingerprints(serverFingerprints);
+                bool bPrimary = true;
+                byte[] host_fingerprint = sslfinger.ReadFingerprints(bPrimary);
                 if (sslfinger.equals(host_fingerprint, CertificateFingerprint))
                 {
-                  strCertificateName = sslfinger.GetCertificateName(serverFingerprints);
+                  strCertificateName = sslfinger.GetCertificateName(bPrimary);
                 }
                 else
                 {
-                  serverFingerprints = false;
-                  host_fingerprint = null;
-                  host_fingerprint = sslfinger.ReadFingerprints(serverFingerprints);
+                  bPrimary = false;
+                  host_fingerprint = sslfinger.ReadFingerprints(bPrimary);
                   if (sslfinger.equals(host_fingerprint, CertificateFingerprint))
-                    strCertificateName = sslfinger.GetCertificateName(serverFingerprints);
+                    strCertificateName = sslfinger.GetCertificateName(bPrimary);
                 }
               }
               else

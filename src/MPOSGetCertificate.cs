@@ -51,24 +51,24 @@ namespace iPOSSlaveSimulator.Sources
         /// </summary>
         public byte [] ReadFingerprints(bool bPrimary)
         {
-            string fingerprint = string.Empty;
-            byte [] bytePrimaryFingerprint = null;
+            string strFileName = string.Empty;
+            byte [] byteFingerprint = null;
 
             if(bPrimary)
-                fingerprint = "PrimaryFingerprint.dat";
+                strFileName = "PrimaryFingerprint.dat";
             else
-                fingerprint = "SecondaryFingerprint.dat";
+                strFileName = "SecondaryFingerprint.dat";
 
             try
             {
-                bytePrimaryFingerprint = File.ReadAllBytes(fingerprint);            
+                byteFingerprint = File.ReadAllBytes(strFileName);            
             }
             catch
             {
                 Log.LogString.DebugInst.Add("Error reading fingerprints.");
             }
 
-            return bytePrimaryFingerprint;
+            return byteFingerprint;
         }
 
         /// <summary>
