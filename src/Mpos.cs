@@ -133,12 +133,12 @@ namespace iPOSSlaveSimulator.Sources
         /// builds the flow object for the method, runs it and raises exactly one status event on
         /// each path that reaches the terminal.
         /// </summary>
-        private void ThreadRun(object oInterfaceData)
+        private void ThreadRun(object oData)
         {
-            InterfaceDataStruct m_oInterfaceData = (InterfaceDataStruct)oInterfaceData;
+            InterfaceDataStruct oInterfaceData = (InterfaceDataStruct)oData;
             // CheckStateReady comes from the base class; when it returns false the thread ends
             // without raising any event.
-            if (!CheckStateReady(m_oInterfaceData.strMethod, m_strSerialPort))
+            if (!CheckStateReady(oInterfaceData.strMethod, m_strSerialPort))
                 return;
 
             try
@@ -158,8 +158,8 @@ namespace iPOSSlaveSimulator.Sources
                     }
 
                     MPOSResponse oResponse = null;
-                    m_oInterfaceData.oLang = m_oLang;
-                    switch (m_oInterfaceData.strMethod)
+                    oInterfaceData.oLang = m_oLang;
+                    switch (oInterfaceData.strMethod)
                     {
                         case "GET_STATUS":
                             // GET_STATUS reports its own result here; the later GET_STATUS branch
@@ -173,46 +173,45 @@ namespace iPOSSlaveSimulator.Sources
                         case "PURCHASE":
                             // m_oTransRequest is static, so every MPOS instance shares the last
                             // built request.
-                            m_oTransRequest = MPOSRequest.Purchase(m_oInterfaceData);
+                            m_oTransRequest = MPOSRequest.Purchase(oInterfaceData);
                             m_oTranFlow = new TransactionPurchase(m_oTransRequest);
                             break;
                         case "REFUND":
-                            m_oTransRequest = MPOSRequest.Refund(m_oInterfaceData);
+                            m_oTransRequest = MPOSRequest.Refund(oInterfaceData);
                             // A refund runs through the TransactionVoid flow.
                             m_oTranFlow = new TransactionVoid(m_oTransRequest);
                             break;
                         case "REVERSAL":
                             // Reversal is built with an empty string as its second argument.
-                            m_oTransRequest = MPOSRequest.Reversal(m_oInterfaceData, "");
+                            m_oTransRequest = MPOSRequest.Reversal(oInterfaceData, "");
                             m_oTranFlow = new TransactionReversal(m_oTransRequest);
                             break;
                         case "PRINT_EXT":
-                            m_oTransRequest = MPOSRequest.Print(m_oInterfaceData, "PRINT_EXT");
+                            m_oTransRequest = MPOSRequest.Print(oInterfaceData, "PRINT_EXT");
                             m_oTranFlow = new MPOSPrint(m_oTransRequest);
                             break;
                         case "ACTIVATE":
-                            m_oTransRequest = MPOSRequest.Activate(m_oInterfaceData);
+                            m_oTransRequest = MPOSRequest.Activate(oInterfaceData);
                             m_oTranFlow = new MPOSActivate(m_oTransRequest);
                             break;
                         case "UPDATE":
-                            m_oTransRequest = MPOSRequest.Update(m_oInterfaceData);
+                            m_oTransRequest = MPOSRequest.Update(oInterfaceData);
                             m_oTranFlow = new MPOSUpdate(m_oTransRequest);
                             break;
                         case "REPRINT_RECEIPT":
-                            m_oTransRequest = MPOSRequest.Print(m_oInterfaceData, "REPRINT_RECEIPT");
+                            m_oTransRequest = MPOSRequest.Print(oInterfaceData, "REPRINT_RECEIPT");
                             m_oTranFlow = new MPOSPrint(m_oTransRequest);
                             break;
                         case "DEACTIVATE":
-                            m_oTransRequest = MPOSRequest.Deactivate(m_oInterfaceData);
+                            m_oTransRequest = MPOSRequest.Deactivate(oInterfaceData);
                             m_oTranFlow = new MPOSDeactivate(m_oTransRequest);
                             break;
                         // REPRINT_RECEIPT and GET_CERTIFICATE have cases here, but no public
                         // method in this class sets either method name.
                         case "GET_CERTIFICATE":
                             MPOSGetCertificate getCert = new MPOSGetCertificate();
-                            byte[] cert = null;
-                            cert = getCert.ReadFingerprints(m_oInterfaceData.bPrimaryFingerprint);
-                            m_oTransRequest = MPOSRequest.GetCertificate(m_oInterfaceData.strSessionID, cert);
+                            byte[] cert = getCert.ReadFingerprints(oInterfaceData.bPrimaryFingerprint);
+                            m_oTransRequest = MPOSRequest.GetCertificate(oInterfaceData.strSessionID, cert);
                             m_oTranFlow = new MPOSGetCertificate(m_oTransRequest);
                             break;
                         // Unknown methods build no flow, fall through both branches below and end
@@ -223,15 +222,15 @@ namespace iPOSSlaveSimulator.Sources
 
                     // This list has to match the switch above; a method added there but not here
                     // builds a flow that never runs.
-                    if (m_oInterfaceData.strMethod == "PURCHASE" ||
-                        m_oInterfaceData.strMethod == "REVERSAL" ||
-                        m_oInterfaceData.strMethod == "REFUND" ||
-                        m_oInterfaceData.strMethod == "PRINT_EXT" ||
-                        m_oInterfaceData.strMethod == "ACTIVATE" ||
-                        m_oInterfaceData.strMethod == "UPDATE" ||
-                        m_oInterfaceData.strMethod == "REPRINT_RECEIPT" ||
-                        m_oInterfaceData.strMethod == "DEACTIVATE" ||
-                        m_oInterfaceData.strMethod == "GET_CERTIFICATE")
+                    if (oInterfaceData.strMethod == "PURCHASE" ||
+                        oInterfaceData.strMethod == "REVERSAL" ||
+                        oInterfaceData.strMethod == "REFUND" ||
+                        oInterfaceData.strMethod == "PRINT_EXT" ||
+                        oInterfaceData.strMethod == "ACTIVATE" ||
+                        oInterfaceData.strMethod == "UPDATE" ||
+                        oInterfaceData.strMethod == "REPRINT_RECEIPT" ||
+                        oInterfaceData.strMethod == "DEACTIVATE" ||
+                        oInterfaceData.strMethod == "GET_CERTIFICATE")
                     {
                         Log.LogString.DebugInst.Add(m_oTransRequest.ToString());
                         // The connection is set again because the switch just replaced m_oTranFlow
@@ -266,7 +265,7 @@ namespace iPOSSlaveSimulator.Sources
                             return;
                         }
                         oResponse = m_oTranFlow.Response;
-                        switch (m_oInterfaceData.strMethod)
+                        switch (oInterfaceData.strMethod)
                         {
                             case "PRINT_EXT": // Status and Response are already filled in the object
                             case "ACTIVATE":
@@ -279,7 +278,7 @@ namespace iPOSSlaveSimulator.Sources
                                 break;
                         }
                     }
-                    else if (m_oInterfaceData.strMethod == "GET_STATUS" && m_oTranFlow.Response?["PRIMARY_FINGERPRINT"] != null)
+                    else if (oInterfaceData.strMethod == "GET_STATUS" && m_oTranFlow.Response?["PRIMARY_FINGERPRINT"] != null)
                     {
                         oResponse = m_oTranFlow.Response;
                         MPOSGetCertificate oCert = new MPOSGetCertificate();
@@ -337,10 +336,10 @@ namespace iPOSSlaveSimulator.Sources
         /// Cancel and complete reuse the flow object left by the last transaction, so they only
         /// apply after a transaction has run in this instance.
         /// </summary>
-        private void ThreadSettlementRun(object oInterfaceData)
+        private void ThreadSettlementRun(object oData)
         {
-            InterfaceDataStruct m_oInterfaceData = (InterfaceDataStruct)oInterfaceData;
-            if (!CheckStateReady(m_oInterfaceData.strMethod, m_strSerialPort))
+            InterfaceDataStruct oInterfaceData = (InterfaceDataStruct)oData;
+            if (!CheckStateReady(oInterfaceData.strMethod, m_strSerialPort))
                 return;
 
             try
@@ -355,17 +354,17 @@ namespace iPOSSlaveSimulator.Sources
                         return;
                     }
 
-                    if (m_oInterfaceData.strMethod == "COMPLETE_TX")
+                    if (oInterfaceData.strMethod == "COMPLETE_TX")
                     {
                         // A failed completion or cancel is only logged; the event below always
                         // fires with whatever the flow's response holds.
-                        if (!m_oTranFlow.CompleteLastTransaction(m_oInterfaceData.strSessionID, m_oInterfaceData.strOriginalSessionID, m_oInterfaceData.oReceiptType, m_oInterfaceData.strCredentials, this.Language))
+                        if (!m_oTranFlow.CompleteLastTransaction(oInterfaceData.strSessionID, oInterfaceData.strOriginalSessionID, oInterfaceData.oReceiptType, oInterfaceData.strCredentials, this.Language))
                             Log.LogString.DebugInst.Add("Last Transaction Not Completed");
                     }
                     else
-                        if (m_oInterfaceData.strMethod == "CANCEL_TX")
+                        if (oInterfaceData.strMethod == "CANCEL_TX")
                         {
-                            if (!m_oTranFlow.CancelLastTransaction(m_oInterfaceData.strSessionID, m_oInterfaceData.strOriginalSessionID, this.Language))
+                            if (!m_oTranFlow.CancelLastTransaction(oInterfaceData.strSessionID, oInterfaceData.strOriginalSessionID, this.Language))
                                 Log.LogString.DebugInst.Add("Last Transaction Not Canceled");
                         }
                     NottifyParentAboutStatus(m_oTranFlow.Response);
