@@ -82,7 +82,7 @@ namespace iPOSSlaveSimulator.Sources
         return null;
       }
 
-      byte[] lenBuffer = new byte[2];
+      byte[] lenBuffer = new byte[UATProtocol.PACKET_HEADER_SIZE];
       byte[] resp = null;
       int n = 0;
 
@@ -152,13 +152,13 @@ namespace iPOSSlaveSimulator.Sources
                 LogString.DebugInst.Add("Host Bad Packet");
                 return null;
               }
-              n = sslStream.Read(lenBuffer, 0, 2);
-              if (n == 2)
+              n = sslStream.Read(lenBuffer, 0, UATProtocol.PACKET_HEADER_SIZE);
+              if (n == UATProtocol.PACKET_HEADER_SIZE)
               {
-                int totalLen = ((lenBuffer[0] << 8) | lenBuffer[1]) + 2;
+                int totalLen = ((lenBuffer[0] << 8) | lenBuffer[1]) + UATProtocol.PACKET_HEADER_SIZE;
                 LogString.DebugInst.Add("Host Packet lenght " + totalLen.ToString());
                 resp = new byte[totalLen];
-                Array.Copy(lenBuffer, resp, 2);
+                Array.Copy(lenBuffer, resp, UATProtocol.PACKET_HEADER_SIZE);
 
                 // read data for processing
                 n += Read(sslStream, resp, n, totalLen - n);
@@ -209,7 +209,7 @@ namespace iPOSSlaveSimulator.Sources
 
     public static byte[] RequestUpdate(byte[] data, SslStream sslStream, bool bSendOnly)
     {
-      byte[] lenBuffer = new byte[2];
+      byte[] lenBuffer = new byte[UATProtocol.PACKET_HEADER_SIZE];
       byte[] resp = null;
       int n = 0;
 
@@ -225,13 +225,13 @@ namespace iPOSSlaveSimulator.Sources
 
         if (bSendOnly) return resp;
 
-        n = sslStream.Read(lenBuffer, 0, 2);
-        if (n == 2)
+        n = sslStream.Read(lenBuffer, 0, UATProtocol.PACKET_HEADER_SIZE);
+        if (n == UATProtocol.PACKET_HEADER_SIZE)
         {
-          int totalLen = ((lenBuffer[0] << 8) | lenBuffer[1]) + 2;
+          int totalLen = ((lenBuffer[0] << 8) | lenBuffer[1]) + UATProtocol.PACKET_HEADER_SIZE;
           LogString.DebugInst.Add("Host Packet lenght " + totalLen.ToString());
           resp = new byte[totalLen];
-          Array.Copy(lenBuffer, resp, 2);
+          Array.Copy(lenBuffer, resp, UATProtocol.PACKET_HEADER_SIZE);
 
           // read data for processing
           n += Read(sslStream, resp, n, totalLen - n);

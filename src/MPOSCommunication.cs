@@ -125,11 +125,11 @@ namespace iPOSSlaveSimulator.Sources
 				{
 					// Frame length includes its own two bytes, e.g. 100 data bytes give 102, sent
 					// as 0x00 0x66; payloads above 65533 bytes lose their high bits.
-					int nTotalSize = 2 + oData.Length;
+					int nTotalSize = UATProtocol.PACKET_HEADER_SIZE + oData.Length;
 					byte[] oBuffer = new byte[nTotalSize];
 					oBuffer[0] = (byte)(nTotalSize >> 8);
 					oBuffer[1] = (byte)(nTotalSize);
-					Array.Copy(oData, 0, oBuffer, 2, oData.Length);
+					Array.Copy(oData, 0, oBuffer, UATProtocol.PACKET_HEADER_SIZE, oData.Length);
 					
 					m_oSerialPort.Write(oBuffer, 0, nTotalSize);
 				}
@@ -167,7 +167,7 @@ namespace iPOSSlaveSimulator.Sources
 			
 			int nStartTime = Environment.TickCount;
 
-			byte[] oHeaderBuffer = new byte[2];
+			byte[] oHeaderBuffer = new byte[UATProtocol.PACKET_HEADER_SIZE];
 			byte[] oDataPacket = null;
 			int nReadTotal = 0;
 			int nReadCnt = 0;
@@ -183,9 +183,9 @@ namespace iPOSSlaveSimulator.Sources
 				{
 					if (m_oSerialPort.IsOpen)
 					{
-						if (m_oSerialPort.BytesToRead >= 2)
+						if (m_oSerialPort.BytesToRead >= UATProtocol.PACKET_HEADER_SIZE)
 						{
-							nReadTotal = m_oSerialPort.Read(oHeaderBuffer, 0, 2);
+							nReadTotal = m_oSerialPort.Read(oHeaderBuffer, 0, UATProtocol.PACKET_HEADER_SIZE);
 							Log.LogString.DebugInst.Add(string.Format("Header bytes Read: {0}", nReadCnt));
 							Log.LogString.DebugInst.Add(string.Format("Header bytes Read: {0:x2}, {1:x2}",
 								oHeaderBuffer[0], oHeaderBuffer[1]));
@@ -193,7 +193,7 @@ namespace iPOSSlaveSimulator.Sources
 								nReadTotal));
 
 							// OK
-							if (nReadTotal == 2)
+							if (nReadTotal == UATProtocol.PACKET_HEADER_SIZE)
 							{
 								// The header length counts itself, so the header is copied into
 								// the packet and reading resumes at offset 2; a length below 2 is
@@ -201,7 +201,7 @@ namespace iPOSSlaveSimulator.Sources
 								int nSize = (oHeaderBuffer[0] << 8) | oHeaderBuffer[1];
 								Log.LogString.DebugInst.Add("Packet lenght " + nSize.ToString());
 								oDataPacket = new byte[nSize];
-								Array.Copy(oHeaderBuffer, oDataPacket, 2);
+								Array.Copy(oHeaderBuffer, oDataPacket, UATProtocol.PACKET_HEADER_SIZE);
 								
 								do
 								{
@@ -215,7 +215,7 @@ namespace iPOSSlaveSimulator.Sources
 
 								if (nReadTotal == nSize)
 								{
-									oResponse = MPOSResponse.Parse(oDataPacket, 2, nSize);
+									oResponse = MPOSResponse.Parse(oDataPacket, UATProtocol.PACKET_HEADER_SIZE, nSize);
                                     Log.LogString.DebugInst.Add(oResponse.ToString());
 									break;
 								}
