@@ -172,8 +172,6 @@ namespace iPOSSlaveSimulator.Sources
 			int nReadTotal = 0;
 			int nReadCnt = 0;
 
-			nStartTime = Environment.TickCount;
-
 			MPOSResponse oResponse = null;
 
 			// Polls until the deadline; with nothing to read it spins without sleeping.

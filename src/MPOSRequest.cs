@@ -204,10 +204,10 @@ namespace iPOSSlaveSimulator.Sources
             oRequest["PROTOCOL"] = Encoding.ASCII.GetBytes("IPP");
             oRequest["VERSION"] = Encoding.ASCII.GetBytes(UATProtocol.ProtocolVersion);
             oRequest["METHOD"] = Encoding.ASCII.GetBytes("REFUND");
-            oRequest["SID"] = Encoding.ASCII.GetBytes(oIntData.strSessionID);;
-            oRequest["AMOUNT"] = Encoding.ASCII.GetBytes(oIntData.strSum);;
+            oRequest["SID"] = Encoding.ASCII.GetBytes(oIntData.strSessionID);
+            oRequest["AMOUNT"] = Encoding.ASCII.GetBytes(oIntData.strSum);
             oRequest["CURRENCY"] = Encoding.ASCII.GetBytes(oIntData.nCurrCode.ToString());
-            oRequest["LANG"] = Encoding.ASCII.GetBytes(Language(oIntData.oLang));;
+            oRequest["LANG"] = Encoding.ASCII.GetBytes(Language(oIntData.oLang));
             oRequest["PRINT_RECEIPT"] = Encoding.ASCII.GetBytes(oIntData.nReceiptConfiguration.ToString());
             
 			if(!string.IsNullOrEmpty(oIntData.strRefCode))
@@ -254,7 +254,7 @@ namespace iPOSSlaveSimulator.Sources
             oRequest["SID_ORIGINAL"] = Encoding.ASCII.GetBytes(strOriginalSession);
             oRequest["RECEIPT_TYPE"] = Encoding.ASCII.GetBytes(nReceipttype.ToString());
             // Throws when strCredential is null.
-            oRequest["CREDENTIAL"] = Encoding.ASCII.GetBytes(strCredential.ToString());
+            oRequest["CREDENTIAL"] = Encoding.ASCII.GetBytes(strCredential);
             oRequest["LANG"] = Encoding.ASCII.GetBytes(Language(oLang));
 
             return oRequest;
@@ -346,11 +346,7 @@ namespace iPOSSlaveSimulator.Sources
         /// </summary>
         private static string Language(UATProtocol.RequestLanguage oLanguage)
         {
-            string strValue = null;
-
-            {
-                strValue = "HR";
-            }
+            string strValue = "HR";
 
             switch (oLanguage)
             {

@@ -39,9 +39,7 @@ namespace iPOSSlaveSimulator.Sources
         /// </summary>
         public virtual bool MakeTransaction()
         {
-            bool bResult = true;
-            bResult = FirstStage(m_oRequest); 
-            return bResult;
+            return FirstStage(m_oRequest);
         }
 
         public MPOSResponse Response
@@ -99,27 +97,22 @@ namespace iPOSSlaveSimulator.Sources
             // reflects the stages.
             if (oStatus == UATProtocol.MPOSStatus.MPOSStatusOK)
             {
-                byte[] sendFingerprint = null;
-                byte[] certFingerprint = null;
-
                 // get sent fingerprint
-                sendFingerprint = oMPOSCert.ReadFingerprints(bPrimary);
+                byte[] sendFingerprint = oMPOSCert.ReadFingerprints(bPrimary);
 
                 // get recieved fingerprint
-                certFingerprint = oResponse["FINGERPRINT"];
+                byte[] certFingerprint = oResponse["FINGERPRINT"];
 
                 //validate fingerprint
                 if (oMPOSCert.equals(sendFingerprint, certFingerprint) == true)
                 {
-                    byte[] temp, certificate;
-
-                    temp = oResponse["CERT"];
+                    byte[] certField = oResponse["CERT"];
 
                     // The first two bytes of CERT are dropped before saving, e.g. a 1026-byte
                     // field gives a 1024-byte certificate; a field shorter than two bytes throws.
-                    certificate = new byte[(temp.Length) - 2];
+                    byte[] certificate = new byte[certField.Length - UATProtocol.PACKET_HEADER_SIZE];
 
-                    System.Buffer.BlockCopy(temp, 2, certificate, 0, temp.Length - 2);
+                    System.Buffer.BlockCopy(certField, UATProtocol.PACKET_HEADER_SIZE, certificate, 0, certField.Length - UATProtocol.PACKET_HEADER_SIZE);
 
                     oMPOSCert.SaveCertificates(bPrimary, certificate);
 
