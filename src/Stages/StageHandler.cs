@@ -253,7 +253,6 @@ namespace iPOSSlaveSimulator.Sources.Stages
         /// </summary>
         public bool FourthAndFifthStageUpdate()
         {
-            bool bRes = true;
             bool responseStatus = true;
             bool bPrimary = false;
             string strCertificateName = String.Empty;
